@@ -85,10 +85,10 @@ namespace SelbeRex
             if (File.Exists(sbVersionXML.ToString()))
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load(sbVersionXML.ToString());
 
                 try
                 {
+                    doc.Load(sbVersionXML.ToString());
                     XmlNode xmlnode = doc.SelectSingleNode("//LocalVersionInfos//VersionInfo//Setup");
                     xmlnode.Attributes["Size"].Value = size;
                     xmlnode.Attributes["FileName"].Value = filename;
@@ -108,7 +108,7 @@ namespace SelbeRex
                 {
                     StringBuilder sbVersionXMLTemp = new StringBuilder();
                     sbVersionXMLTemp.AppendFormat("<?xml version=\"1.0\" encoding=\"utf-8\" ?><LocalVersionInfos><VersionInfo><Setup Size=\"{0}\" FileName=\"{1}\" LastModify=\"{2}\"></Setup></VersionInfo></LocalVersionInfos>",
-                                                    size, filename, lastmodify);
+                                                    System.Security.SecurityElement.Escape(size), System.Security.SecurityElement.Escape(filename), System.Security.SecurityElement.Escape(lastmodify));
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(sbVersionXMLTemp.ToString());
                     doc.Save(sbVersionXML.ToString());

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Net;
 using System.IO;
@@ -41,11 +42,11 @@ namespace SelbeRex
             this.m_localPath = localPath;
             this.m_dlnodes = dlxmlnodes;
 
-            foreach (XmlNode node in m_dlnodes)
+            foreach (XmlNode node in m_dlnodes.Cast<XmlNode>().ToList())
             {
                 if (String.IsNullOrEmpty(node.Attributes["DownloadUrl"].Value))
                 {
-                    node.RemoveAll();
+                    node.ParentNode.RemoveChild(node);
                 }
             }
             this.m_count = m_dlnodes.Count;
@@ -135,8 +136,9 @@ namespace SelbeRex
                                     {
 
                                         fs.Close();
+                                        response.Close();
                                         m_proBar(100, 100);
-                                        return true;
+                                        continue;
                                     }
                                     else if (o_file_length > fs.Length)
                                     {
@@ -154,6 +156,10 @@ namespace SelbeRex
                                         fs = new FileStream(fullFilepath, FileMode.Create);
                                     }
                                 }
+                                else
+                                {
+                                    fs.SetLength(0);
+                                }
                             }
                             else
                             {
@@ -163,6 +169,7 @@ namespace SelbeRex
                             
                             if (resume)
                             {
+                                response.Close();
                                 request = null;
 
                                 request = WebRequest.Create(downloadUrl) as HttpWebRequest;

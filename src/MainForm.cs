@@ -187,7 +187,7 @@ namespace SelbeRex
                 {
                     StringBuilder sbDownLoadElement = new StringBuilder();
                     sbDownLoadElement.AppendFormat("<{0} Version=\"{1}\" DownloadUrl=\"{2}\" FileName=\"{3}\" Checksum=\"{4}\"/>",
-                        updatetype, version, downLoadUrl, filename, checksum);
+                        updatetype, System.Security.SecurityElement.Escape(version), System.Security.SecurityElement.Escape(downLoadUrl), System.Security.SecurityElement.Escape(filename), checksum);
                     downLoadElement = sbDownLoadElement.ToString();
                 }
                 else
@@ -325,7 +325,7 @@ namespace SelbeRex
 
         private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            if (!m_allowClose)
+            if (!m_allowClose && m_currentThread != null)
             {
                 m_currentThread.Suspend();
 
@@ -333,7 +333,7 @@ namespace SelbeRex
                     System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) == DialogResult.Yes)
                 {
 
-                    if (m_currentThread.ThreadState == System.Threading.ThreadState.Suspended)
+                    if ((m_currentThread.ThreadState & (System.Threading.ThreadState.Suspended | System.Threading.ThreadState.SuspendRequested)) != 0)
                     {
                         m_currentThread.Resume();
                         m_currentThread.Abort();
@@ -342,7 +342,7 @@ namespace SelbeRex
                 else
                 {
 
-                    if (m_currentThread.ThreadState == System.Threading.ThreadState.Suspended)
+                    if ((m_currentThread.ThreadState & (System.Threading.ThreadState.Suspended | System.Threading.ThreadState.SuspendRequested)) != 0)
                     {
                         m_currentThread.Resume();
                     }

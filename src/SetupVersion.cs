@@ -29,7 +29,13 @@ namespace SelbeRex
         public SetupVersion(string xmlfile)
         {
             XmlDocument xmlDoc = new XmlDocument();
-            xmlDoc.Load(xmlfile);
+            try
+            {
+                xmlDoc.Load(xmlfile);
+            }
+            catch (XmlException)
+            {
+            }
             XmlNode xmlnode = xmlDoc.SelectSingleNode("//LocalVersionInfos//VersionInfo//Setup");
             if (xmlnode != null)
             {

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using System.Xml;
 using SelbeRex.Stubs;
 using Xunit;
@@ -14,13 +17,6 @@ namespace SelbeRex.Tests
         private static readonly string Folder = Path.GetDirectoryName(new Uri(typeof(UpdateTests).Assembly.CodeBase).LocalPath);
         private static readonly string SetupFile = Path.Combine(Folder, "Setup.exe");
         private readonly List<string> m_progress = new List<string>();
-
-        static UpdateTests()
-        {
-            // The program checks and downloads once a run; these tests do it many times in one
-            // process, and a resumed download leaves its first response open as the program does.
-            System.Net.ServicePointManager.DefaultConnectionLimit = 100;
-        }
 
         public UpdateTests()
         {
@@ -66,6 +62,12 @@ namespace SelbeRex.Tests
                 Assert.Equal(Common.UpdateNoAvable, new MainForm().GetDownloadXML());
             }
             Assert.Equal(Common.NoConnection, new MainForm().GetDownloadXML());
+
+            // An address with several query parameters comes through as one valid element.
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml((string)typeof(MainForm).GetMethod("TransformURL", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new MainForm(),
+                new object[] { "<Update NewVersion=\"9.1\" URL=\"http://host/get.exe?a=1&amp;b=2\"/>", Common.FirstUpdate_Tag }));
+            Assert.Equal("http://host/get.exe?a=1&b=2", doc.DocumentElement.Attributes["DownloadUrl"].Value);
         }
 
         [Fact]
@@ -106,6 +108,26 @@ namespace SelbeRex.Tests
                     m_progress.Clear();
                     Assert.True(NewDownload(nodes).DownloadFiles());
                     Assert.Equal(new[] { "100/100" }, m_progress);
+
+                    // A file of another version, or one whose record can't be read, is downloaded anew.
+                    string xml = Path.Combine(Common.GetFirstUpdatePath(), Common.FirstUpdateVersion_XML);
+                    foreach (string record in new[] { "<LocalVersionInfos><VersionInfo><Setup Size=\"10000\" FileName=\"Setup.exe\" LastModify=\"\"/></VersionInfo></LocalVersionInfos>", "" })
+                    {
+                        File.WriteAllBytes(DownloadedFile, new byte[10000]);
+                        File.WriteAllText(xml, record);
+                        Assert.True(NewDownload(nodes).DownloadFiles());
+                        Assert.Equal(File.ReadAllBytes(SetupFile), File.ReadAllBytes(DownloadedFile));
+                    }
+
+                    // A complete first file does not end the list, and an entry without an address is dropped.
+                    XmlNode empty = nodes[0].CloneNode(true);
+                    empty.Attributes["DownloadUrl"].Value = "";
+                    XmlNode second = nodes[0].CloneNode(true);
+                    second.Attributes["FileName"].Value = "Setup2.exe";
+                    nodes[0].ParentNode.AppendChild(empty);
+                    nodes[0].ParentNode.AppendChild(second);
+                    Assert.True(NewDownload(nodes).DownloadFiles());
+                    Assert.Equal(File.ReadAllBytes(SetupFile), File.ReadAllBytes(Path.Combine(Common.GetFirstUpdatePath(), "Setup2.exe")));
                 }
             }
             finally
@@ -140,6 +162,33 @@ namespace SelbeRex.Tests
             }
             Assert.True(File.Exists(Path.Combine(Common.GetFirstUpdatePath(), "SetupRan.txt")));
             Assert.Equal(Path.Combine(Folder, "..\\Setup.exe"), File.ReadAllText(setupTitle));
+        }
+
+        [Fact]
+        public void CancelAsksBeforeItStopsTheDownload()
+        {
+            foreach (DialogResult answer in new[] { DialogResult.No, DialogResult.Yes })
+            {
+                // The worker is waiting, as it does in Invoke, when Cancel suspends it.
+                ManualResetEvent waiting = new ManualResetEvent(false);
+                bool wentOn = false;
+                Thread worker = new Thread(() => { waiting.WaitOne(); wentOn = true; }) { IsBackground = true };
+                worker.Start();
+                SpinWait.SpinUntil(() => (worker.ThreadState & System.Threading.ThreadState.WaitSleepJoin) != 0);
+                MainForm form = new MainForm();
+                typeof(MainForm).GetField("m_currentThread", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, worker);
+
+                System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 };
+                timer.Tick += delegate { timer.Stop(); Application.OpenForms[Application.OpenForms.Count - 1].DialogResult = answer; };
+                timer.Start();
+                FormClosingEventArgs closing = new FormClosingEventArgs(CloseReason.UserClosing, false);
+                typeof(MainForm).GetMethod("MainForm_FormClosing", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, closing });
+
+                Assert.Equal(answer == DialogResult.No, closing.Cancel);
+                waiting.Set();
+                Assert.True(worker.Join(5000));
+                Assert.Equal(answer == DialogResult.No, wentOn);
+            }
         }
 
         [Fact]
