@@ -191,8 +191,8 @@ namespace SelbeRex
                                     responseStream.ReadTimeout = 10000;
 
 
-                                    byte[] numArray = new byte[BUFFER_LENGTH];
-                                    int readCount = responseStream.Read(numArray, 0, BUFFER_LENGTH);
+                                    byte[] buffer = new byte[BUFFER_LENGTH];
+                                    int readCount = responseStream.Read(buffer, 0, BUFFER_LENGTH);
 
                                     string driverName = filepath.Substring(0, 3);
                                     long available;
@@ -217,9 +217,9 @@ namespace SelbeRex
                                             {
                                                 CurValue = o_file_length;
                                             }
-                                            fs.Write(numArray, 0, readCount);
+                                            fs.Write(buffer, 0, readCount);
                                             this.m_proBar(pbMaximum, (int)(Math.Round((count + (double)CurValue / (double)o_file_length) * m_dlPBValue)));
-                                            readCount = responseStream.Read(numArray, 0, BUFFER_LENGTH);
+                                            readCount = responseStream.Read(buffer, 0, BUFFER_LENGTH);
                                         }
                                         catch (ThreadAbortException)
                                         {
