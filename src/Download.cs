@@ -218,7 +218,7 @@ namespace SelbeRex
                                                 CurValue = o_file_length;
                                             }
                                             fs.Write(buffer, 0, readCount);
-                                            this.m_proBar(pbMaximum, (int)(Math.Round((count + (double)CurValue / (double)o_file_length) * m_dlPBValue)));
+                                            this.m_proBar(pbMaximum, (int)Math.Round((count + (double)CurValue / o_file_length) * m_dlPBValue));
                                             readCount = responseStream.Read(buffer, 0, BUFFER_LENGTH);
                                         }
                                         catch (ThreadAbortException)

@@ -236,9 +236,8 @@ namespace SelbeRex
                 Application.DoEvents();
 
                 ThreadStart threadstart = new ThreadStart(new DownLoadMethod(this.DownloadALL));
-                Thread t = new Thread(threadstart);
-                m_currentThread = t;
-                t.Start();
+                m_currentThread = new Thread(threadstart);
+                m_currentThread.Start();
             }
         }
 
